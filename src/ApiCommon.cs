@@ -8,7 +8,6 @@ namespace ApiCommon
 {
     public enum ErrorType
     {
-        Success = 0,
     }
 
     [Serializable]
@@ -25,7 +24,7 @@ namespace ApiCommon
 
         public ApiResult(int code, string message)
         {
-            this.success = code == 0;
+            success = code == 0;
             this.code = code;
             this.message = message;
         }
@@ -40,7 +39,6 @@ namespace ApiCommon
         }
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
     public class ProtocolMember : Attribute
     {
         public string Command;
@@ -152,10 +150,7 @@ namespace ApiCommon
         {
             using (MD5 md5 = MD5.Create())
             {
-                StringBuilder sb = new StringBuilder();
-                foreach (byte b in md5.ComputeHash(Encoding.UTF8.GetBytes(text)))
-                    sb.Append(b.ToString("x2"));
-                return sb.ToString();
+                return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
             }
         }
 
@@ -183,14 +178,10 @@ namespace ApiCommon
         {
             using (Aes aes = Aes.Create())
             {
-                aes.Mode = CipherMode.CBC;
-                aes.Padding = PaddingMode.PKCS7;
                 aes.Key = Encoding.UTF8.GetBytes(key);
                 aes.IV = Encoding.UTF8.GetBytes(iv);
                 using (ICryptoTransform transform = encrypt ? aes.CreateEncryptor() : aes.CreateDecryptor())
-                {
                     return transform.TransformFinalBlock(data, 0, data.Length);
-                }
             }
         }
     }
@@ -199,26 +190,18 @@ namespace ApiCommon
     {
         public static byte[] DeflateCompress(byte[] data)
         {
-            using (MemoryStream output = new MemoryStream())
-            {
-                using (DeflateStream deflate = new DeflateStream(output, CompressionMode.Compress))
-                {
-                    deflate.Write(data, 0, data.Length);
-                }
-                return output.ToArray();
-            }
+            MemoryStream output = new MemoryStream();
+            using (DeflateStream deflate = new DeflateStream(output, CompressionMode.Compress))
+                deflate.Write(data, 0, data.Length);
+            return output.ToArray();
         }
 
         public static byte[] DeflateDecompress(byte[] data)
         {
-            using (MemoryStream output = new MemoryStream())
-            {
-                using (DeflateStream deflate = new DeflateStream(new MemoryStream(data), CompressionMode.Decompress))
-                {
-                    deflate.CopyTo(output);
-                }
-                return output.ToArray();
-            }
+            MemoryStream output = new MemoryStream();
+            using (DeflateStream deflate = new DeflateStream(new MemoryStream(data), CompressionMode.Decompress))
+                deflate.CopyTo(output);
+            return output.ToArray();
         }
     }
 }

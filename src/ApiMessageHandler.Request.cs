@@ -10,13 +10,8 @@ namespace ApiProtocol.Client
         string GetRequestData(BaseRequest baseRequest)
         {
             ProtocolMember attr = Attribute.GetCustomAttribute(baseRequest.GetType(), typeof(ProtocolMember)) as ProtocolMember;
-            ApiRequest request = new ApiRequest();
-            request.app_id = AppID;
-            request.session_id = SessionID;
-            request.seed = ++Seed;
-            request.command = attr.Command;
+            ApiRequest request = new ApiRequest { app_id = AppID, session_id = SessionID, seed = ++Seed, command = attr.Command };
             request.data = Encryptor.AesEncryptBase64(JsonUtility.ToJson(baseRequest), AppKey, AppIV);
-
             byte[] json = Encoding.UTF8.GetBytes(JsonUtility.ToJson(request));
             return Convert.ToBase64String(Compressor.DeflateCompress(Encryptor.AesEncryptDefault(json)));
         }

@@ -1,7 +1,6 @@
-// Stand-in for the Unity engine: only the members that the client, the example and the tests call.
+// Stand-in for the Unity engine: only the members that this project calls.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;
@@ -17,7 +16,7 @@ namespace UnityEngine
     {
         public static void Log(object message)
         {
-            Console.Out.WriteLine(message);
+            Console.WriteLine(message);
         }
 
         public static void LogError(object message)
@@ -28,7 +27,7 @@ namespace UnityEngine
 
     public static class JsonUtility
     {
-        static readonly JsonSerializerOptions Options = new JsonSerializerOptions { IncludeFields = true };
+        static readonly JsonSerializerOptions Options = new() { IncludeFields = true };
 
         public static string ToJson(object obj)
         {
@@ -49,16 +48,9 @@ namespace UnityEngine
     {
         public void StartCoroutine(IEnumerator routine)
         {
-            Stack<IEnumerator> running = new Stack<IEnumerator>();
-            running.Push(routine);
-            while (running.Count > 0)
-            {
-                IEnumerator top = running.Peek();
-                if (!top.MoveNext())
-                    running.Pop();
-                else if (top.Current is IEnumerator nested)
-                    running.Push(nested);
-            }
+            while (routine.MoveNext())
+                if (routine.Current is IEnumerator nested)
+                    StartCoroutine(nested);
         }
     }
 }
@@ -89,41 +81,38 @@ namespace UnityEngine.Networking
         public string error;
         public bool isError;
         public UploadHandlerRaw uploadHandler;
-        public DownloadHandler downloadHandler = new DownloadHandler();
+        public DownloadHandler downloadHandler = new();
 
         public static UnityWebRequest Get(string url)
         {
-            return new UnityWebRequest { url = url, method = "GET" };
+            return new UnityWebRequest { url = url };
         }
 
         public static UnityWebRequest Put(string url, byte[] data)
         {
-            return new UnityWebRequest { url = url, method = "PUT", uploadHandler = new UploadHandlerRaw(data) };
+            return new UnityWebRequest { url = url, uploadHandler = new UploadHandlerRaw(data) };
         }
 
         public AsyncOperation Send()
         {
-            using (HttpClient client = new HttpClient())
-            using (HttpRequestMessage message = new HttpRequestMessage(new HttpMethod(method), url))
+            try
             {
+                HttpRequestMessage message = new HttpRequestMessage(new HttpMethod(method), url);
                 if (uploadHandler != null)
                     message.Content = new ByteArrayContent(uploadHandler.data);
-                try
+                using (HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(timeout) })
+                using (HttpResponseMessage response = client.Send(message))
                 {
-                    client.Timeout = TimeSpan.FromSeconds(timeout);
-                    using (HttpResponseMessage response = client.Send(message))
-                    {
-                        responseCode = (long)response.StatusCode;
-                        downloadHandler.text = new StreamReader(response.Content.ReadAsStream()).ReadToEnd();
-                        isError = !response.IsSuccessStatusCode;
-                        error = isError ? responseCode + " " + response.ReasonPhrase : null;
-                    }
+                    responseCode = (long)response.StatusCode;
+                    downloadHandler.text = response.Content.ReadAsStringAsync().Result;
+                    isError = !response.IsSuccessStatusCode;
+                    error = response.ReasonPhrase;
                 }
-                catch (Exception exception)
-                {
-                    isError = true;
-                    error = exception.Message;
-                }
+            }
+            catch (Exception exception)
+            {
+                isError = true;
+                error = exception.Message;
             }
             return new AsyncOperation();
         }
