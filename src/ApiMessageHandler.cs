@@ -89,8 +89,8 @@ namespace ApiProtocol.Client
 
             try
             {
-                var resultDecompressed = Convert.FromBase64String(result);
-                var resultDecompressedAndDecrypted = Encryptor.AesDecryptDefault(Compressor.DeflateDecompress(resultDecompressed));
+                var resultCompressed = Convert.FromBase64String(result);
+                var resultDecompressedAndDecrypted = Encryptor.AesDecryptDefault(Compressor.DeflateDecompress(resultCompressed));
 
                 resultObj = JsonUtility.FromJson<ApiResult>(Encoding.UTF8.GetString(resultDecompressedAndDecrypted));
 
