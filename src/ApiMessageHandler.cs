@@ -140,7 +140,7 @@ namespace ApiProtocol.Client
                 }
                 else
                 {
-                    result = new ApiResult(0, (string)null);
+                    result = new ApiResult(0, null);
                     result.data = request.downloadHandler.text;
                 }
             }
